@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.ComponentModel;
 using Microsoft.Win32;
 using NorbeBex.Legacy;
+using DeregisterApp;
 
 namespace RegisterApp_v2
 {
