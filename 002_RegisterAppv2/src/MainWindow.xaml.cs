@@ -16,11 +16,11 @@ namespace RegisterApp_v2
             InitializeComponent();
             
             string[] args = App.mArgs;
+            app = new MainApp();
+            app.Initialise(this);
 
             if (args != null)
             {
-                app = new MainApp();
-                app.Initialise(this);
                 app.PlatformId = args[0];
                 app.PlatformVersion = args[1];
                 app.SoftwareId = args[2];

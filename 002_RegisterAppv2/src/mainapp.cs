@@ -117,6 +117,10 @@ namespace RegisterApp_v2
                     wLockFile = new StreamWriter(mRegLock);
                     wLockFile.Write("ALIVE");
                 }
+                catch(Exception)
+                {
+
+                }
                 finally
                 {
                     if(wLockFile != null)
