@@ -303,8 +303,8 @@ namespace RegisterApp_v2
             }
             incProgress(1);
 
-            int wPendingAttepmts = 0;
-            while (wResponseStatus == STATUS_PENDING && wPendingAttepmts++ < MAX_PENDING_RESPONSES)
+            int wPendingAttempts = 0;
+            while (wResponseStatus == STATUS_PENDING && wPendingAttempts++ < MAX_PENDING_RESPONSES)
             {
                 Thread.Sleep(1000);
                 try
@@ -757,7 +757,7 @@ namespace RegisterApp_v2
             string WEB_DELIMITER = "~";
             string WEB_DELIM_SEP = ":";
 
-            string mWebData = string.Format("{0}{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}{0}{7}{0}{8}{0}{9}",
+            string wWebData = string.Format("{0}{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}{0}{7}{0}{8}{0}{9}",
                 WEB_DELIMITER, 
                 NAME_TAG + WEB_DELIM_SEP + RegName, 
                 COMPANY_TAG + WEB_DELIM_SEP + RegCompany, 
@@ -769,15 +769,15 @@ namespace RegisterApp_v2
                 SOFTWARE_VER_TAG + WEB_DELIM_SEP + mSoftwareVersion,
                 PURCHASE_ID_TAG + WEB_DELIM_SEP + mPurchaseId);
 
-            string mPostData = string.Format("software_id={0}&version_number={1}&mac_address={2}&event_name=ACTIVATION&event_data={3}&customer_name={4}-{5}",
+            string wPostData = string.Format("software_id={0}&version_number={1}&mac_address={2}&event_name=ACTIVATION&event_data={3}&customer_name={4}-{5}",
                 LegacyHttp.EncodeFormValue(mSoftwareId),
                 LegacyHttp.EncodeFormValue(mSoftwareVersion),
                 LegacyHttp.EncodeFormValue(mMacAddresses),
-                LegacyHttp.EncodeFormValue(mWebData),
+                LegacyHttp.EncodeFormValue(wWebData),
                 LegacyHttp.EncodeFormValue(RegName),
                 LegacyHttp.EncodeFormValue(RegCompany));
 
-            pResponseString = LegacyHttp.Post(ACTIVE_URL, mPostData);
+            pResponseString = LegacyHttp.Post(ACTIVE_URL, wPostData);
 
             return HttpStatusCode.OK;
         }
