@@ -78,7 +78,7 @@ namespace RegisterApp_v2
 
         internal void setProgress(int pProgress)
         {
-            progressBar.Value = (double)pProgress;
+            progressBar.Value = pProgress;
         }
     }
 }

@@ -749,7 +749,7 @@ namespace RegisterApp_v2
 
             }
 
-            System.Windows.Application.Current.Shutdown((int)mExitCode);
+            System.Windows.Application.Current.Shutdown(mExitCode);
         }
 
         internal HttpStatusCode PostWebRequest(ref string pResponseString)
