@@ -682,8 +682,7 @@ namespace RegisterApp_v2
             });
             incProgress(1);
 
-            StreamReader wReader = wProc.StandardOutput;
-            pOutput = wReader.ReadToEnd();
+            pOutput = wProc.StandardOutput.ReadToEnd();
             incProgress(1);
 
             wProc.WaitForExit();

@@ -269,10 +269,9 @@ namespace DeregisterApp {
 			processInfo.FileName = Path.Combine(mHelperDir, REG_CMD_EXE);
 			process = Process.Start(processInfo);
 			incProgress(1);
-			StreamReader myOutput = process.StandardOutput;
 			// Reading all output before WaitForExit avoids a deadlock when the helper fills the
 			// pipe buffer.
-			pOutput = myOutput.ReadToEnd();
+			pOutput = process.StandardOutput.ReadToEnd();
 			incProgress(1);
 			process.WaitForExit();
 			incProgress(1);
